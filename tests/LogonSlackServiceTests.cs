@@ -47,7 +47,7 @@ namespace LogonSlack.Tests
         static void Call(string method, object[] args) =>
             typeof(ServiceBase).GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(Service, args);
 
-        // Replacement strings as Windows lays out a logon entry: the user at 5, the address at addressAt.
+        // Replacement strings as Windows lays out a logon entry: the user at 5, the address at 18 (4624) or 19 (4625).
         static void WriteLogon(long id, string user, string address)
         {
             var strings = Enumerable.Repeat("-", id == 4624 ? 20 : 21).ToArray();
