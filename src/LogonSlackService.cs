@@ -157,7 +157,7 @@ namespace LogonSlack
 
         protected override void OnStart(string[] args)
         {
-            // An early date so the first real entry passes the duplicate-time check.
+            // The stamp of the last handled entry; an early date until one is handled.
             lastEventTime = new System.DateTime(2000, 1, 1);
 
             timer = new System.Timers.Timer(10000); // 10 seconds interval
@@ -192,20 +192,21 @@ namespace LogonSlack
 
         private void EventLog_EntryWritten(object sender, System.Diagnostics.EntryWrittenEventArgs e)
         {
-            // An entry whose timestamp equals the last handled one is dropped. The SQL handler
-            // sets the same field, so an SQL failure can also hide a security entry with the same
-            // timestamp.
-            if (lastEventTime != e.Entry.TimeGenerated)
+            // An entry whose index in the Security log equals the last handled one is dropped;
+            // other entries pass even when they share its timestamp.
+            if (lastEventId != e.Entry.Index)
             {
                 switch (e.Entry.InstanceId)
                 {
                     case (4624):
                         SendMessageToSlack(e.Entry, "SUCCESSFUL LOGON");
                         lastEventTime = e.Entry.TimeGenerated;
+                        lastEventId = e.Entry.Index;
                         break;
                     case (4625):
                         SendMessageToSlack(e.Entry, "FAILED LOGON");
                         lastEventTime = e.Entry.TimeGenerated;
+                        lastEventId = e.Entry.Index;
                         break;
                 }
             }

@@ -21,11 +21,12 @@ namespace LogonSlack.Tests
         static readonly HttpListener Listener = new HttpListener();
         static readonly LogonSlackService Service;
         static readonly string Url;
+        static readonly string LogFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         static readonly BlockingCollection<(string Path, string Text)> Posts = new BlockingCollection<(string Path, string Text)>();
 
         static LogonSlackServiceTests()
         {
-            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + LogFolder);
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
@@ -56,12 +57,8 @@ namespace LogonSlack.Tests
             Write("Microsoft-Windows-Security-Auditing", id, strings);
         }
 
-        // The service drops an entry stamped with the same millisecond as the last one it handled.
-        static void Write(string source, long id, params string[] strings)
-        {
+        static void Write(string source, long id, params string[] strings) =>
             EventLog.WriteEvent(source, new EventInstance(id, 0), strings);
-            Thread.Sleep(20);
-        }
 
         static (string Path, string Text) NextPost()
         {
@@ -103,6 +100,15 @@ namespace LogonSlack.Tests
             Assert.StartsWith("SUCCESSFUL LOGON\n\nDate and Time: ", text);
             Assert.Contains("\nComputer Name: " + Environment.MachineName, text);
             Assert.EndsWith("\nTarget Username: alice\nIPv4 Address: 192.0.2.5", text);
+
+            // Windows stamps entries to the second, Mono's file log to the millisecond: a copy of
+            // alice's entry under the next number is another logon with the same stamp.
+            var security = Path.Combine(LogFolder, "Security");
+            var last = Directory.GetFiles(security, "*.log").Max(f => int.Parse(Path.GetFileNameWithoutExtension(f)));
+            var copy = Path.GetTempFileName();
+            File.WriteAllText(copy, File.ReadAllText(Path.Combine(security, last + ".log")).Replace("alice", "amy"));
+            File.Move(copy, Path.Combine(security, (last + 1) + ".log"));
+            Assert.Contains("Target Username: amy", NextPost().Text);
         }
 
         [Fact]
