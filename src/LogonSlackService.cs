@@ -49,6 +49,9 @@ namespace LogonSlack
             return value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
         }
 
+        // Synchronized: the Security and Application handlers run on separate threads and share
+        // the lists and the URL.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void SendMessageToSlack(EventLogEntry el, string EventMsg)
         {
             // The three config files are found beside the executable by swapping its file name in
@@ -149,8 +152,9 @@ namespace LogonSlack
                     var data = System.Text.Encoding.UTF8.GetBytes(payload);
                     client.UploadData(slackWebhookUrl, "POST", data);
                 }
-                catch (System.Net.WebException)
+                catch (System.Net.WebException ex)
                 {
+                    WriteLog("Error sending Slack message: " + ex.Message);
                 }
             }
         }
