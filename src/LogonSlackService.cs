@@ -57,7 +57,7 @@ namespace LogonSlack
             // The three config files are found beside the executable by swapping its file name in
             // the assembly path. All three are reread on every event, so edits apply without a
             // restart. A missing webhook file keeps the previous URL.
-            var temp = System.Reflection.Assembly.GetCallingAssembly().Location.Replace("LogonSlack.exe", webHookFilename);
+            var webHookFile = System.Reflection.Assembly.GetCallingAssembly().Location.Replace("LogonSlack.exe", webHookFilename);
             var ignoreFile = System.Reflection.Assembly.GetCallingAssembly().Location.Replace("LogonSlack.exe", ignoreUserListFilename);
             var notifyFile = System.Reflection.Assembly.GetCallingAssembly().Location.Replace("LogonSlack.exe", notifyUserListFilename);
 
@@ -65,8 +65,8 @@ namespace LogonSlack
             // file leaves that list empty.
             ignoreList.Clear();
             notifyList.Clear();
-            if (System.IO.File.Exists(temp))
-                slackWebhookUrl = System.IO.File.ReadAllText(temp);
+            if (System.IO.File.Exists(webHookFile))
+                slackWebhookUrl = System.IO.File.ReadAllText(webHookFile);
 
             if (System.IO.File.Exists(ignoreFile))
             {
