@@ -14,7 +14,7 @@ namespace LogonSlack
         private EventLog appEventLog;
         private bool stopService;
 
-        int lastEventId = 0;
+        int lastEntryIndex = 0;
         string webHookFilename = "WebHook.txt";
 
         string ignoreUserListFilename = "IgnoreUserList.txt";
@@ -198,19 +198,19 @@ namespace LogonSlack
         {
             // An entry whose index in the Security log equals the last handled one is dropped;
             // other entries pass even when they share its timestamp.
-            if (lastEventId != e.Entry.Index)
+            if (lastEntryIndex != e.Entry.Index)
             {
                 switch (e.Entry.InstanceId)
                 {
                     case (4624):
                         SendMessageToSlack(e.Entry, "SUCCESSFUL LOGON");
                         lastEventTime = e.Entry.TimeGenerated;
-                        lastEventId = e.Entry.Index;
+                        lastEntryIndex = e.Entry.Index;
                         break;
                     case (4625):
                         SendMessageToSlack(e.Entry, "FAILED LOGON");
                         lastEventTime = e.Entry.TimeGenerated;
-                        lastEventId = e.Entry.Index;
+                        lastEntryIndex = e.Entry.Index;
                         break;
                 }
             }
