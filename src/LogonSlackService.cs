@@ -91,8 +91,6 @@ namespace LogonSlack
             }
 
             string slackMessage = EventMsg;
-            DateTime TimeGenerated = el.TimeGenerated;
-            string machinename = el.MachineName;
             string targetuser = el.UserName;
             string ip_address = el.Source;
 
@@ -137,8 +135,8 @@ namespace LogonSlack
                 }
             }
 
-            slackMessage += string.Format("\n\nDate and Time: {0}", TimeGenerated);
-            slackMessage += "\nComputer Name: " + machinename;
+            slackMessage += string.Format("\n\nDate and Time: {0}", el.TimeGenerated);
+            slackMessage += "\nComputer Name: " + el.MachineName;
             slackMessage += "\nTarget Username: " + targetuser;
             slackMessage += "\nIPv4 Address: " + ip_address;
 
